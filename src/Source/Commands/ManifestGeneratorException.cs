@@ -1,0 +1,13 @@
+using System;
+
+namespace SecureBootManifestTool.Commands
+{
+    [Serializable]
+    public class ManifestGeneratorException : Exception
+    {
+        public ManifestGeneratorException(string message) : base(message)
+        {
+
+        }
+    }
+}
