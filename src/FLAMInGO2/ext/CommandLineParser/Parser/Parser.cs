@@ -69,7 +69,7 @@ namespace CommandLineParser.Parser
                 var cm = GetCommand(prop);
                 
                 var t = prop.PropertyType;
-                var switches = GetSwitches(t);
+                var switches = GetSwitches(t).ToList();
            
                 res.Add(cm, switches);
             }
