@@ -17,8 +17,10 @@ namespace SecureBootManifestTool.Tests
     {
         protected readonly string Folder = Directory.CreateTempSubdirectory("sbmt").FullName;
 
-        protected (int Exit, string Output) Run(params string[] args)
+        // Runs a command line, its words split at spaces
+        protected (int Exit, string Output) Run(string commandLine)
         {
+            string[] args = commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             TextWriter console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
@@ -44,7 +46,7 @@ namespace SecureBootManifestTool.Tests
         // Writes a fuse file holding the keyhash of <keyName>.pem and the given lines
         protected void WriteFuse(string fileName, string keyName, string lines = "")
         {
-            Assert.Equal(0, Run("keyhash", "--key", keyName + ".pem", "--out", keyName + ".hash").Exit);
+            Assert.Equal(0, Run("keyhash --key " + keyName + ".pem --out " + keyName + ".hash").Exit);
             File.WriteAllText(Path.Combine(Folder, fileName), "FUSE_FILE_OEM_KEY_HASH_1:" + File.ReadAllText(Path.Combine(Folder, keyName + ".hash")) + "\n" + lines);
         }
 
@@ -53,6 +55,21 @@ namespace SecureBootManifestTool.Tests
         {
             byte[] hash = File.ReadAllBytes(Path.Combine(Folder, hashFile));
             File.WriteAllBytes(Path.Combine(Folder, signatureFile), key.SignHash(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        // Runs a command line that must fail with the given message and leave no output file
+        protected void AssertRefused(string commandLine, string message, string outputFile)
+        {
+            var (exit, output) = Run(commandLine);
+            Assert.Equal(1, exit);
+            Assert.Contains(message, output);
+            Assert.False(File.Exists(Path.Combine(Folder, outputFile)));
+        }
+
+        // Copies a checked-in file into the folder
+        protected void CopyData(string fileName, string copyName)
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", fileName), Path.Combine(Folder, copyName));
         }
 
         protected long SizeOf(string fileName)
