@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Security.Cryptography;
 
 namespace SecureBootManifestTool.Cryptography
@@ -18,8 +17,7 @@ namespace SecureBootManifestTool.Cryptography
                 rsa.ImportParameters(new RSAParameters
                 {
                     Modulus = key.GetModulus(RsaKey.KeyEncoding.BigEndian),
-                    // RSA takes the exponent without its leading zero bytes
-                    Exponent = key.GetExponent(RsaKey.KeyEncoding.BigEndian).SkipWhile(b => b == 0).ToArray()
+                    Exponent = key.GetExponent(RsaKey.KeyEncoding.BigEndian)
                 });
                 return rsa.VerifyHash(hash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             }
