@@ -13,6 +13,7 @@ namespace SecureBootManifestTool.Tests
         [InlineData("hashkey --key oem.pem --out oem.hash", "Unknown command \"hashkey\"")]
         [InlineData("keyhash --key oem.pem --output oem.hash", "Switch not recognized --output")]
         [InlineData("keyhash --out oem.hash --key", "Switch key found, but no value was given")]
+        [InlineData("manifest --intermediate om.xml --signature om.sig --out oem.hash", "Mandatory switch fuse was not given")]
         public void CommandLineIsRefused(string commandLine, string message)
         {
             CopyData("oem.pem", "oem.pem");

@@ -81,7 +81,7 @@ namespace CommandLineParser.Parser
             CommandSwitch res=null;
             foreach (var c in _commands.Keys)
             {
-                if (command.Equals(c.Name, StringComparison.OrdinalIgnoreCase))
+                if (command.Equals(c.Name, GetStringComparison()))
                 {
                     res = c;
                     break;
@@ -208,6 +208,13 @@ namespace CommandLineParser.Parser
             while (args.Length > index)
             {
                 index = ParseCurrentSwitch(args, index, command, switches, switchesObject);
+            }
+            foreach (var s in switches)
+            {
+                if (s.Mandatory && !s.HasValue)
+                {
+                    throw new ParserException("Mandatory switch " + s.Name + " was not given");
+                }
             }
 
         }
