@@ -50,12 +50,14 @@ namespace SecureBootManifestTool.Tests
             Assert.Contains("ERROR: Image hash data doesn't match", output);
         }
 
-        [Fact]
-        public void IshWithoutKeyManifestWritesTheCssStructureAndVerifies()
+        [Theory]
+        [InlineData(4000)]
+        [InlineData(0x500000)] // the largest ISH image
+        public void IshWithoutKeyManifestWritesTheCssStructureAndVerifies(int imageSize)
         {
             RSA oemKey = NewKey("oem");
             WriteFuse("fuse.txt", "oem");
-            File.WriteAllBytes(Path.Combine(Folder, "ish.bin"), RandomNumberGenerator.GetBytes(4000));
+            File.WriteAllBytes(Path.Combine(Folder, "ish.bin"), RandomNumberGenerator.GetBytes(imageSize));
 
             Assert.Equal(0, Run("manifest --fuse fuse.txt --type ISH --image ish.bin --svn 3 --signingkey oem.pem --intermediate ish.xml --unsigned ish.css --hash ish.hash --css").Exit);
             Assert.Equal(1152, SizeOf("ish.css"));

@@ -55,7 +55,7 @@ namespace SecureBootManifestTool.Commands
                     ms = null;
                     bw.Write(chars);
 
-                    if (maxLength != bw.BaseStream.Position)
+                    if (chars.Length != bw.BaseStream.Position)
                     {
                         // Internal error - should never happen
                         throw new ManifestGeneratorException("Internal error occurred!");

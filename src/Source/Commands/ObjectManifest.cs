@@ -131,7 +131,7 @@ namespace SecureBootManifestTool.Commands
             // Otherwise, this feature is supported and we need to include a key manifest
             else
             {
-                if (keyManifestFile == null)
+                if (Utilities.IsNullOrWhiteSpace(keyManifestFile))
                 {
                     throw new ManifestGeneratorException("Fuse configuration indicates that key manifest file should be used, but none was provided");
                 }
@@ -413,7 +413,7 @@ namespace SecureBootManifestTool.Commands
             byte[] exponent = br.ReadBytes(4);
             byte[] signature = br.ReadBytes(256);
 
-            // If padded, image size must be correct, otherwise image size must be smaller than maximum size
+            // If padded, image size must be correct, otherwise image size must be no more than maximum size
             if (imageType.Padded)
             {
                 if (imageSize != imageType.ImageSize)
@@ -421,7 +421,7 @@ namespace SecureBootManifestTool.Commands
                     throw new ManifestGeneratorException("Image size in object manifest is incorrect");
                 }
             }
-            else if (imageSize >= imageType.ImageSize)
+            else if (imageSize > imageType.ImageSize)
             {
                 throw new ManifestGeneratorException("Image size in object manifest is incorrect");
             }
