@@ -219,9 +219,12 @@ namespace SecureBootManifestTool.Generator
             byte[] Hash = Utilities.Sha256Blob(getSignedBlob());
             Array.Reverse(Hash);
 
-            if (!RSA.VerifyHash(Hash, CryptoConfig.MapNameToOID("SHA256"), signature))
+            using (RSA)
             {
-                throw new ManifestGeneratorException("Signature confirmation failed. The RSA signature does not match the public key in the manifest previously created.");
+                if (!RSA.VerifyHash(Hash, CryptoConfig.MapNameToOID("SHA256"), signature))
+                {
+                    throw new ManifestGeneratorException("Signature confirmation failed. The RSA signature does not match the public key in the manifest previously created.");
+                }
             }
 
             // SHA256 Signature (bytes are reversed)

@@ -247,9 +247,12 @@ namespace SecureBootManifestTool.Generator
             byte[] Hash = Utilities.Sha256Blob(getSignedBlob());
             Array.Reverse(Hash);
 
-            if (!RSA.VerifyHash(Hash, CryptoConfig.MapNameToOID("SHA256"), Signature))
+            using (RSA)
             {
-                throw new ManifestGeneratorException("Signature confirmation failed. The RSA signature does not match the data in the manifest");
+                if (!RSA.VerifyHash(Hash, CryptoConfig.MapNameToOID("SHA256"), Signature))
+                {
+                    throw new ManifestGeneratorException("Signature confirmation failed. The RSA signature does not match the data in the manifest");
+                }
             }
 
             // SHA256 Signature (bytes are reversed)
