@@ -29,7 +29,7 @@ namespace SecureBootManifestTool.Commands
             uint expectedManifestSize = ObjectManifest.OBJECT_MANIFEST_SIZE;
             if (fuses.KEY_MANIFEST_ID > 0)
             {
-                expectedManifestSize += ObjectManifest.OBJECT_MANIFEST_SIZE;
+                expectedManifestSize += KeyManifest.KEY_MANIFEST_SIZE;
             }
             if (image.Length < expectedManifestSize)
             {

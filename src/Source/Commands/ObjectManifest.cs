@@ -23,7 +23,7 @@ namespace SecureBootManifestTool.Commands
         private const string FIELD_MANIFEST_KEY_MANIFEST = "key manifest";
 
         private byte[] _manifestID;
-        private byte[] _manifestVersion = getByteArray(257u);
+        private byte[] _manifestVersion = getByteArray(MANIFEST_VERISON);
         private byte[] _manifestSize = getByteArray(256u);
         private byte[] _SVN;
         private byte[] _imageHash;
@@ -407,7 +407,7 @@ namespace SecureBootManifestTool.Commands
             byte[] manifestFlags = br.ReadBytes(4);
             byte[] imageHash = br.ReadBytes(32);
             uint imageSize = br.ReadUInt32() * 4;
-            byte[] sha256 = br.ReadBytes(32);
+            byte[] reserved = br.ReadBytes(32);
             br.ReadBytes(OEMDataSize); // OEM Data
             byte[] modulus = br.ReadBytes(256);
             byte[] exponent = br.ReadBytes(4);
@@ -456,7 +456,7 @@ namespace SecureBootManifestTool.Commands
                     throw new ManifestGeneratorException("Secure boot manifestFlags error");
                 }
             }
-            foreach (byte b in sha256)
+            foreach (byte b in reserved)
             {
                 if (b != 0)
                 {
@@ -475,9 +475,7 @@ namespace SecureBootManifestTool.Commands
             byte[] hash = Crypto.Sha256(Utilities.ConcatArrays(CSSHeader.GetBuffer(), signedBlob));
             Array.Reverse(hash);
 
-            RsaKey publicKey = new RsaKey(modulus, exponent, RsaKey.KeyEncoding.LittleEndian);
-
-            if (!Crypto.VerifySignature(publicKey, hash, signature))
+            if (!Crypto.VerifySignature(pubKey, hash, signature))
             {
                 throw new ManifestGeneratorException("Image manifest signature is not valid");
             }
