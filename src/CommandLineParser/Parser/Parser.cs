@@ -121,10 +121,10 @@ namespace CommandLineParser.Parser
 
                 if (cm.Name == command.Name)
                 {
-                    var tt = Activator.CreateInstance(prop.PropertyType);
-                    prop.SetValue(o, tt, null);
+                    var switchesObject = Activator.CreateInstance(prop.PropertyType);
+                    prop.SetValue(o, switchesObject, null);
 
-                    return tt;
+                    return switchesObject;
                 }
             }
             return null;

@@ -300,9 +300,7 @@ namespace SecureBootManifestTool.Commands
         internal static void AuthenticateManifest(byte[] keyManifestFile, FuseConfiguration fuses,
                                                   out ImageType imageType, out byte[] keyHash)
         {
-            int imageSize = KEY_MANIFEST_SIZE;
-
-            if (keyManifestFile.Length < imageSize)
+            if (keyManifestFile.Length < KEY_MANIFEST_SIZE)
             {
                 throw new ManifestGeneratorException("Key manifest file is too small");
             }
