@@ -167,7 +167,7 @@ namespace SecureBootManifestTool.Generator
                 throw new ManifestGeneratorException("Error reading bios image file: " + ex.Message);
             }
 
-            uint requiredLength = (uint)SecureBootManifest.SECURE_BOOT_MANIFEST_SIZE + (uint)SecureBootManifest.IBBDataSize;
+            uint requiredLength = SecureBootManifest.SECURE_BOOT_MANIFEST_SIZE + (uint)SecureBootManifest.IBBDataSize;
             // manifest size is slightly larger if key manifest is supported
             if (fuses.KEY_MANIFEST_ID > 0)
             {

@@ -38,7 +38,7 @@ namespace SecureBootManifestTool.Generator
         private byte[] _keyManifest;
         private byte[] _manifestID = getByteArray(SECURE_BOOT_MANIFEST_ID.ToCharArray(), DATA_SIZE);
         private byte[] _manifestVersion = getByteArray(1, DATA_SIZE);
-        private byte[] _manifestSize = getByteArray((uint)SECURE_BOOT_MANIFEST_SIZE, DATA_SIZE);
+        private byte[] _manifestSize = getByteArray(SECURE_BOOT_MANIFEST_SIZE, DATA_SIZE);
 
         /// <summary>
         /// Constructor. Generates the data blob for the manifest with the arguments
